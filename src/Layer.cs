@@ -51,7 +51,7 @@ namespace FMLayer
       }
     }
 
-    public Layer(List<Shape> shapes) : this(shapes.Select(s=> new Poly(s.Clone(),closed:false)))
+    public Layer(List<Shape> shapes) : this(shapes.Select(s=> new Poly(s.Clone(),hole:false)))
     {
 
     }
@@ -255,13 +255,10 @@ namespace FMLayer
       RaisePropertyChanged("Units");
     }
 
-    [DebuggerStepThrough]
     public int Count => Units?.Count ?? 0;
 
-    [DebuggerStepThrough]
     public Unit? First => Units.FirstOrDefault();
 
-    [DebuggerStepThrough]
     public Unit? Last => Units.LastOrDefault();
 
     #endregion
@@ -279,7 +276,6 @@ namespace FMLayer
 
     public void SetHoles(bool hole) => PolyUnits().Do(p => p.Hole = hole);
 
-    [DebuggerStepThrough]
     public int NumSegs => FirstPolys().Sum(p => p.NumSegs);
 
     public override void ReplaceUnit(Unit unit, IEnumerable<Unit>? newUnits)

@@ -28,7 +28,7 @@ namespace FMLayer
       Center = location;
     }
 
-    public Text(Vector2 location, double height, string text, GFont font, double rotation, double xscale, HorzAlignment horzAlign, VertAlignment vertAlign) {
+    public Text(Vector2 location, double height, string text, GFont font, double rotation = 0, double xscale = 1, HorzAlignment horzAlign = HorzAlignment.Left, VertAlignment vertAlign = VertAlignment.Baseline) {
 			TextBase = new TextBase(height, text, font, xscale, horzAlign, vertAlign);
 			Xform.Rotate(rotation, true);
 			Center = location;
