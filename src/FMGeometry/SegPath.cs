@@ -10,6 +10,11 @@ namespace FMGeometry
   /// </summary>
   public partial class SegPath : ITransformable
   {
+    /// <summary>
+    /// Flattening tolerance of the point-in-path tests
+    /// </summary>
+    public const double ContainTolerance = 1e-3;
+
     private static int _NextId;
     private readonly List<Segment> _Segments = new List<Segment>();
     private bool _Closed;
@@ -29,106 +34,389 @@ namespace FMGeometry
 
     public int Count => _Segments.Count;
 
-    public SegPath(IEnumerable<Segment> segs) => throw new NotImplementedException("missing.md §D");
+    /// <summary>
+    /// Open until Closed is set or RecalcClosed is called
+    /// </summary>
+    public SegPath(IEnumerable<Segment> segs) : this() => AddRange(segs);
 
     /// <summary>
     /// Lines through the points, closed back to the first when close is set
     /// </summary>
-    public SegPath(IEnumerable<Vector2> points, bool close) => throw new NotImplementedException("missing.md §D");
+    public SegPath(IEnumerable<Vector2> points, bool close) : this()
+    {
+      var pts = points.ToList();
+      for (int i = 1; i < pts.Count; i++)
+        _Segments.Add(new Line(pts[i - 1], pts[i]) { Path = this });
+      Closed = close;
+    }
 
-    public Segment this[int index] => throw new NotImplementedException("missing.md §D");
-    public int IndexOf(Segment seg) => throw new NotImplementedException("missing.md §D");
-    public Segment First => throw new NotImplementedException("missing.md §D");
-    public Segment Last => throw new NotImplementedException("missing.md §D");
+    internal void Changed(string name) => Owner?.OnSubChange(this, name);
+
+    public Segment this[int index] => _Segments[index];
+    public int IndexOf(Segment seg) => _Segments.IndexOf(seg);
+    public Segment First => _Segments.FirstOrDefault();
+    public Segment Last => _Segments.LastOrDefault();
 
     /// <summary>
     /// Start a closed path at seg
     /// </summary>
-    public void SetFirst(Segment seg) => throw new NotImplementedException("missing.md §D");
-    public void AddFirst(Segment seg) => throw new NotImplementedException("missing.md §D");
-    public void AddLast(Segment seg) => throw new NotImplementedException("missing.md §D");
-    public void AddLast(params Segment[] segs) => throw new NotImplementedException("missing.md §D");
-    public void AddRange(IEnumerable<Segment> segs) => throw new NotImplementedException("missing.md §D");
-    public bool Remove(Segment seg) => throw new NotImplementedException("missing.md §D");
-    public void Clear() => throw new NotImplementedException("missing.md §D");
-    public SegPath Clone() => throw new NotImplementedException("missing.md §D");
-    public bool Contains(Segment seg) => throw new NotImplementedException("missing.md §D");
+    public void SetFirst(Segment seg)
+    {
+      int i = IndexOf(seg);
+      var head = _Segments.GetRange(0, i);
+      _Segments.RemoveRange(0, i);
+      _Segments.AddRange(head);
+      Changed(nameof(Segments));
+    }
+
+    public void AddFirst(Segment seg)
+    {
+      seg.Path = this;
+      _Segments.Insert(0, seg);
+      Changed(nameof(Segments));
+    }
+
+    public void AddLast(Segment seg) => AddRange(new[] { seg });
+    public void AddLast(params Segment[] segs) => AddRange(segs);
+
+    public void AddRange(IEnumerable<Segment> segs)
+    {
+      foreach (var seg in segs)
+      {
+        seg.Path = this;
+        _Segments.Add(seg);
+      }
+      Changed(nameof(Segments));
+    }
 
     /// <summary>
-    /// Cut first..last (whole path when null) out into a new path
+    /// Taking a segment out of a closed path opens the path there, unless the segment's ends meet
     /// </summary>
-    public SegPath ExtractRange(Segment first, Segment last) => throw new NotImplementedException("missing.md §D");
+    public bool Remove(Segment seg)
+    {
+      if (seg.Path != this)
+        return false;
+      ExtractRange(seg, seg).Clear();
+      return true;
+    }
+
+    public void Clear()
+    {
+      _Segments.ForEach(s => s.Path = null);
+      _Segments.Clear();
+      _Closed = false;
+      Changed(nameof(Segments));
+    }
+
+    public SegPath Clone() => new SegPath(_Segments.Select(s => s.Clone())) { _Closed = _Closed, Name = Name };
+    public bool Contains(Segment seg) => seg.Path == this;
 
     /// <summary>
-    /// Move the other path's segments onto this path's end
+    /// Cut first..last (whole path when null) out into a new path. A closed path is left open, starting
+    /// after last, unless the cut piece's ends meet.
     /// </summary>
-    public void Append(SegPath path, double epsilon) => throw new NotImplementedException("missing.md §D");
+    public SegPath ExtractRange(Segment first, Segment last)
+    {
+      int i = IndexOf(first ?? First), j = IndexOf(last ?? Last);
+      var cut = _Segments.GetRange(i, j - i + 1);
+      bool closed = _Closed, loop = cut[0].StartPoint.FuzzyClose(cut[^1].EndPoint, Segment.Epsilon);
+      var rest = (closed && !loop ? _Segments.Skip(j + 1).Concat(_Segments.Take(i)) : _Segments.Take(i).Concat(_Segments.Skip(j + 1))).ToList();
+      _Segments.Clear();
+      _Segments.AddRange(rest);
+      _Closed = closed && loop && rest.Count > 0;
+      Changed(nameof(Segments));
+      return new SegPath(cut) { _Closed = closed && rest.Count == 0 };
+    }
 
     /// <summary>
-    /// Move the other path's segments onto this path's start
+    /// Move the other path's segments onto this path's end; a gap wider than epsilon gets a joining line
     /// </summary>
-    public void Prepend(SegPath path, double epsilon) => throw new NotImplementedException("missing.md §D");
+    public void Append(SegPath path, double epsilon)
+    {
+      if (Count > 0 && path.Count > 0 && !path.StartPoint.FuzzyClose(EndPoint, epsilon))
+        AddLast(new Line(EndPoint, path.StartPoint));
+      else if (Count > 0 && path.Count > 0)
+        path.StartPoint = EndPoint;
+      var segs = path._Segments.ToList();
+      path.Clear();
+      AddRange(segs);
+    }
 
     /// <summary>
-    /// Join seg at a matching end, turning it if needed; false if no end matches
+    /// Move the other path's segments onto this path's start; a gap wider than epsilon gets a joining line
     /// </summary>
-    public bool Attach(Segment seg, double epsilon) => throw new NotImplementedException("missing.md §D");
+    public void Prepend(SegPath path, double epsilon)
+    {
+      if (Count > 0 && path.Count > 0 && !path.EndPoint.FuzzyClose(StartPoint, epsilon))
+        AddFirst(new Line(path.EndPoint, StartPoint));
+      else if (Count > 0 && path.Count > 0)
+        path.EndPoint = StartPoint;
+      var segs = path._Segments.ToList();
+      path.Clear();
+      segs.ForEach(s => s.Path = this);
+      _Segments.InsertRange(0, segs);
+      Changed(nameof(Segments));
+    }
+
+    /// <summary>
+    /// Join seg at a matching end, turning it if needed, and close the path when its ends then meet;
+    /// false if no end matches
+    /// </summary>
+    public bool Attach(Segment seg, double epsilon)
+    {
+      if (Count > 0)
+      {
+        if (seg.EndPoint.FuzzyClose(EndPoint, epsilon) || seg.StartPoint.FuzzyClose(StartPoint, epsilon))
+          seg.Reverse();
+        if (seg.StartPoint.FuzzyClose(EndPoint, epsilon))
+        {
+          seg.StartPoint = EndPoint;
+          AddLast(seg);
+        }
+        else if (seg.EndPoint.FuzzyClose(StartPoint, epsilon))
+        {
+          seg.EndPoint = StartPoint;
+          AddFirst(seg);
+        }
+        else
+          return false;
+      }
+      else
+        AddLast(seg);
+      CheckSetEndClosed(epsilon);
+      return true;
+    }
 
     /// <summary>
     /// Replace from..to with segs, moving their ends onto the neighbours when connect is set; returns the first new segment
     /// </summary>
-    public Segment Replace(Segment from, Segment to, IEnumerable<Segment> segs, bool connect) => throw new NotImplementedException("missing.md §D");
-    public void Reverse() => throw new NotImplementedException("missing.md §D");
-    public IEnumerable<Segment> Traverse(DIR dir) => throw new NotImplementedException("missing.md §D");
+    public Segment Replace(Segment from, Segment to, IEnumerable<Segment> segs, bool connect)
+    {
+      var list = segs.ToList();
+      if (connect && list.Count > 0)
+        (list[0].StartPoint, list[^1].EndPoint) = (from.StartPoint, to.EndPoint);
+      int i = IndexOf(from), j = IndexOf(to);
+      _Segments.GetRange(i, j - i + 1).ForEach(s => s.Path = null);
+      _Segments.RemoveRange(i, j - i + 1);
+      list.ForEach(s => s.Path = this);
+      _Segments.InsertRange(i, list);
+      Changed(nameof(Segments));
+      return list.FirstOrDefault();
+    }
+
+    public void Reverse()
+    {
+      _Segments.Reverse();
+      _Segments.ForEach(s => s.Reverse());
+      Changed(nameof(Segments));
+    }
+
+    /// <summary>
+    /// The segments in path order, or in reverse order when the path runs against dir; the segments are not turned
+    /// </summary>
+    public IEnumerable<Segment> Traverse(DIR dir) =>
+      dir == DIR.ISBEHAVIOR || dir == Direction ? _Segments.ToList() : Enumerable.Reverse(_Segments).ToList();
 
     /// <summary>
     /// Setting true adds a closing line when the ends differ
     /// </summary>
-    public bool Closed { get => _Closed; set => throw new NotImplementedException("missing.md §D"); }
-    public void RecalcClosed() => throw new NotImplementedException("missing.md §D");
-    public void CheckSetEndClosed(double epsilon) => throw new NotImplementedException("missing.md §D");
-    public Vector2 StartPoint { get => throw new NotImplementedException("missing.md §D"); set => throw new NotImplementedException("missing.md §D"); }
-    public Vector2 EndPoint { get => throw new NotImplementedException("missing.md §D"); set => throw new NotImplementedException("missing.md §D"); }
+    public bool Closed
+    {
+      get => _Closed;
+      set
+      {
+        if (value && Count > 0 && !EndsMeet(Segment.Epsilon))
+          AddLast(new Line(EndPoint, StartPoint));
+        _Closed = value;
+        Changed(nameof(Closed));
+      }
+    }
+
+    private bool EndsMeet(double epsilon) => Count > 0 && StartPoint.FuzzyClose(EndPoint, epsilon);
+
+    public void RecalcClosed()
+    {
+      _Closed = EndsMeet(Segment.Epsilon);
+      Changed(nameof(Closed));
+    }
+
+    /// <summary>
+    /// Close an open path whose ends meet within epsilon, snapping its end onto its start
+    /// </summary>
+    public void CheckSetEndClosed(double epsilon)
+    {
+      if (_Closed || !EndsMeet(epsilon))
+        return;
+      Last.EndPoint = StartPoint;
+      _Closed = true;
+      Changed(nameof(Closed));
+    }
+
+    /// <summary>
+    /// Setting moves that end (and the other too on a closed path)
+    /// </summary>
+    public Vector2 StartPoint
+    {
+      get => First?.StartPoint ?? Vector2.Zero;
+      set
+      {
+        First.StartPoint = value;
+        if (_Closed)
+          Last.EndPoint = value;
+      }
+    }
+
+    public Vector2 EndPoint
+    {
+      get => Last?.EndPoint ?? Vector2.Zero;
+      set
+      {
+        Last.EndPoint = value;
+        if (_Closed)
+          First.StartPoint = value;
+      }
+    }
 
     /// <summary>
     /// CW or CCW from the signed area; setting reverses the path when it differs
     /// </summary>
-    public DIR Direction { get => throw new NotImplementedException("missing.md §D"); set => throw new NotImplementedException("missing.md §D"); }
-    public double Length => throw new NotImplementedException("missing.md §D");
-    public double Area() => throw new NotImplementedException("missing.md §D");
-    public Rect2 Bounds => throw new NotImplementedException("missing.md §D");
+    public DIR Direction
+    {
+      get => SignedArea() < 0 ? DIR.CW : DIR.CCW;
+      set
+      {
+        if (value != DIR.ISBEHAVIOR && value != Direction)
+          Reverse();
+      }
+    }
+
+    public double Length => _Segments.Sum(s => s.Length);
+
+    /// <summary>
+    /// Enclosed area, always positive; an open path is closed by its chord
+    /// </summary>
+    public double Area() => Math.Abs(SignedArea());
+
+    /// <summary>
+    /// Exact for lines, arcs and curves; CCW positive
+    /// </summary>
+    private double SignedArea()
+    {
+      Vector2 s = StartPoint, e = EndPoint;
+      return (_Segments.Sum(g => g.AreaTerm()) + e.x * s.y - e.y * s.x) / 2;
+    }
+
+    public Rect2 Bounds
+    {
+      get
+      {
+        var r = Rect2.Empty;
+        _Segments.ForEach(s => r.Enclose(s.Bounds));
+        return r;
+      }
+    }
 
     /// <summary>
     /// Points from StartPoint through every segment's flattening: the one flattening routine
     /// </summary>
-    public List<Vector2> Flatten(double tolerance) => throw new NotImplementedException("missing.md §D");
-    public IEnumerable<SegVertex> Vertices() => throw new NotImplementedException("missing.md §D");
+    public List<Vector2> Flatten(double tolerance)
+    {
+      var pts = new List<Vector2>();
+      if (Count > 0)
+        pts.Add(StartPoint);
+      _Segments.ForEach(s => pts.AddRange(s.Flatten(tolerance)));
+      return pts;
+    }
+
+    /// <summary>
+    /// One vertex per joint; an open path also has one at each free end
+    /// </summary>
+    public IEnumerable<SegVertex> Vertices()
+    {
+      for (int i = 0; i < Count; i++)
+        yield return new SegVertex(i > 0 ? _Segments[i - 1] : _Closed ? Last : null, _Segments[i]);
+      if (!_Closed && Count > 0)
+        yield return new SegVertex(Last, null);
+    }
 
     /// <summary>
     /// Closed but encloses no area
     /// </summary>
-    public bool IsDegenerate() => throw new NotImplementedException("missing.md §D");
-    public CONTAIN Contains(Vector2 pt) => throw new NotImplementedException("missing.md §D");
+    public bool IsDegenerate() => _Closed && Area() <= Segment.Epsilon;
 
     /// <summary>
-    /// The other path lies wholly inside this one
+    /// ON within Segment.Epsilon of a segment; else even-odd on the flattened path
     /// </summary>
-    public bool Contains(SegPath path) => throw new NotImplementedException("missing.md §D");
+    public CONTAIN Contains(Vector2 pt) => Contains(pt, Flatten(ContainTolerance));
+
+    private CONTAIN Contains(Vector2 pt, List<Vector2> poly)
+    {
+      if (_Segments.Any(s => s.Distance(pt) <= Segment.Epsilon))
+        return CONTAIN.ON;
+      bool inside = false;
+      for (int i = 0, j = poly.Count - 1; i < poly.Count; j = i++)
+        if ((poly[i].y > pt.y) != (poly[j].y > pt.y) &&
+          pt.x < (poly[j].x - poly[i].x) * (pt.y - poly[i].y) / (poly[j].y - poly[i].y) + poly[i].x)
+          inside = !inside;
+      return inside ? CONTAIN.INSIDE : CONTAIN.OUTSIDE;
+    }
+
+    /// <summary>
+    /// The other path lies wholly inside this one: every point of its flattening inside or on, not all on
+    /// </summary>
+    public bool Contains(SegPath path)
+    {
+      var b = Bounds;
+      b.Inflate(Segment.Epsilon);
+      if (path.Count == 0 || !b.Contains(path.Bounds))
+        return false;
+      var poly = Flatten(ContainTolerance);
+      var cs = path.Flatten(ContainTolerance).Select(p => Contains(p, poly)).ToList();
+      return !cs.Contains(CONTAIN.OUTSIDE) && cs.Contains(CONTAIN.INSIDE);
+    }
 
     /// <summary>
     /// Distance to the nearest segment, which is selected
     /// </summary>
-    public double PointSelect(Vector2 pt, out ISelectable selectable, double radius) => throw new NotImplementedException("missing.md §D");
-    public IEnumerable<ISelectable> MarqueeSelect(Rect2 marquee) => throw new NotImplementedException("missing.md §D");
-    public void Transform(Matrix2 mat) => throw new NotImplementedException("missing.md §D");
-    public void Fix(int places) => throw new NotImplementedException("missing.md §D");
+    public double PointSelect(Vector2 pt, out ISelectable selectable, double radius)
+    {
+      selectable = null;
+      double best = double.MaxValue;
+      foreach (var s in _Segments)
+      {
+        double d = s.Distance(pt);
+        if (d < best)
+          (best, selectable) = (d, s);
+      }
+      return best;
+    }
+
+    public IEnumerable<ISelectable> MarqueeSelect(Rect2 marquee) => _Segments.Where(s => marquee.Contains(s.Bounds)).ToList();
+
+    public void Transform(Matrix2 mat)
+    {
+      _Segments.ForEach(s => s.Transform(mat));
+      Changed(nameof(Segments));
+    }
+
+    public void Fix(int places)
+    {
+      _Segments.ForEach(s => s.Fix(places));
+      Changed(nameof(Segments));
+    }
   }
 
   /// <summary>
-  /// A joint between two segments of a path
+  /// A joint between two segments of a path: In ends there, Out starts there (null at a free end)
   /// </summary>
   public class SegVertex
   {
+    public Segment In { get; }
+    public Segment Out { get; }
+
+    public SegVertex(Segment @in, Segment @out) => (In, Out) = (@in, @out);
+
+    public Vector2 Point => Out?.StartPoint ?? In.EndPoint;
   }
 
   /// <summary>
@@ -149,7 +437,7 @@ namespace FMGeometry
     public Segment Seg;
     public double T;
 
-    public SegRef Clone() => throw new NotImplementedException("missing.md §D");
+    public SegRef Clone() => new SegRef { Seg = Seg, T = T };
   }
 
   /// <summary>
@@ -157,18 +445,48 @@ namespace FMGeometry
   /// </summary>
   public class PathCursor
   {
-    public PathCursor(SegPath path, double t) => throw new NotImplementedException("missing.md §D");
+    private readonly SegPath _Path;
+    private readonly double _Length;
+    private double _Dist;
 
-    public double T => throw new NotImplementedException("missing.md §D");
+    public PathCursor(SegPath path, double t)
+    {
+      _Path = path;
+      _Length = path.Length;
+      _Dist = t * _Length;
+    }
 
-    public SegRef Ref => throw new NotImplementedException("missing.md §D");
+    public double T => _Length == 0 ? 0 : _Dist / _Length;
+
+    public SegRef Ref
+    {
+      get
+      {
+        double d = _Dist;
+        foreach (var s in _Path.Segments)
+        {
+          if (d <= s.Length || s == _Path.Last)
+            return new SegRef { Seg = s, T = s.TAtLength(Math.Min(d, s.Length)) };
+          d -= s.Length;
+        }
+        return null;
+      }
+    }
 
     /// <summary>
-    /// Move dist along; returns what is left when the end is hit
+    /// Move dist along; returns what is left when the end is hit (T is then exactly 1), else 0
     /// </summary>
-    public double Increment(double dist) => throw new NotImplementedException("missing.md §D");
+    public double Increment(double dist)
+    {
+      _Dist += dist;
+      if (_Dist < _Length)
+        return 0;
+      double left = _Dist - _Length;
+      _Dist = _Length;
+      return left;
+    }
 
-    public void Reset() => throw new NotImplementedException("missing.md §D");
+    public void Reset() => _Dist = 0;
   }
 
   /// <summary>
@@ -180,10 +498,24 @@ namespace FMGeometry
 
     public List<Shape> SubShapes { get; } = new List<Shape>();
 
-    public Shape(SegPath path, IEnumerable<SegPath> holes = null) => throw new NotImplementedException("missing.md §D");
+    public Shape(SegPath path, IEnumerable<SegPath> holes = null)
+    {
+      Path = path;
+      if (holes != null)
+        SubShapes.AddRange(holes.Select(h => new Shape(h)));
+    }
 
-    public Shape Clone() => throw new NotImplementedException("missing.md §D");
+    public Shape Clone()
+    {
+      var s = new Shape(Path.Clone());
+      s.SubShapes.AddRange(SubShapes.Select(h => h.Clone()));
+      return s;
+    }
 
-    public void Transform(Matrix2 mat) => throw new NotImplementedException("missing.md §D");
+    public void Transform(Matrix2 mat)
+    {
+      Path.Transform(mat);
+      SubShapes.ForEach(s => s.Transform(mat));
+    }
   }
 }
