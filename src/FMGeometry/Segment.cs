@@ -100,19 +100,19 @@ namespace FMGeometry
     }
 
     /// <summary>
-    /// Snap this segment's free end onto the nearest end point of another open poly in the layer
+    /// Snap this segment's free end onto the nearest end point of another open poly in the layer; only
+    /// points nearer to that end than to the path's other end are taken
     /// </summary>
     public void ConnectSeg(FMLayer.Layer layer)
     {
       var path = Path;
       var ends = layer.AllStrictPolys().Where(p => p.Path != path && !p.Closed && p.Count > 0)
-        .SelectMany(p => new[] { p.StartPoint, p.EndPoint }).ToList();
-      if (ends.Count == 0)
-        return;
-      if (path.First == this)
-        path.StartPoint = ends.MinBy(e => (e - path.StartPoint).Length);
-      if (path.Last == this)
-        path.EndPoint = ends.MinBy(e => (e - path.EndPoint).Length);
+        .SelectMany(p => new Vector2?[] { p.StartPoint, p.EndPoint }).ToList();
+      Vector2? Near(Vector2 a, Vector2 b) => ends.Where(q => (q.Value - a).Length < (q.Value - b).Length).MinBy(q => (q.Value - a).Length);
+      if (path.First == this && Near(path.StartPoint, path.EndPoint) is Vector2 s)
+        path.StartPoint = s;
+      if (path.Last == this && Near(path.EndPoint, path.StartPoint) is Vector2 e)
+        path.EndPoint = e;
     }
 
     /// <summary>
