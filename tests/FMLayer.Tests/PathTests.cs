@@ -114,9 +114,9 @@ public class PathJobTests
     var l = new Layer(Sq(0, 0, 2), Sq(4, 0, 2));
     l.Fit(new Rect2(0, 0, 12, 12));
     Assert.Equal(new Rect2(0, 4, 12, 4), l.Bounds.Fix());
-    l.AddUnit(new Poly(new Rect2(.12345, 0, 1, 1)));
+    l.AddUnit(new Poly(new Rect2(-.12345, 0, 1, 1)));
     l.Fix(2);
-    Assert.Equal(.12, l.Bounds.Min.x);
+    Assert.Equal(-.12, l.Bounds.Min.x);
   }
 
   [Fact]
