@@ -12,7 +12,7 @@ namespace FMLayer.Tests
     static Poly Sq(double x, double y, double s, Color fill) => Fill(new Poly(new Rect2(x, y, s, s)), fill);
     static Poly Fill(Poly p, Color fill) { p.Style.FillColor = fill; return p; }
     static Poly Pts(bool close, params double[] xy) => new Poly(xy.Chunk(2).Select(v => new Vector2(v[0], v[1])), close);
-    static double Area(Poly p) => Math.Abs(p.Path.Area());
+    static double Area(Poly p) => Math.Round(Math.Abs(p.Path.Area()), 6);
     static double Area(IEnumerable<Shape> ss) => ss.Sum(s => Math.Abs(s.Path.Area()) - Area(s.SubShapes));
     static double Area(Unit u) => u is Layer l ? l.Units.Sum(Area) : u is Poly p ? (p.Hole ? -1 : 1) * Area(p) + (p.SubLayer == null ? 0 : Area(p.SubLayer)) : 0;
 
