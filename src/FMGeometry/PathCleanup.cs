@@ -20,7 +20,7 @@ namespace FMGeometry
           this[i + 1].StartPoint = s.StartPoint;
         else
           this[i - 1].EndPoint = s.EndPoint;
-        Remove(s);
+        Replace(s, s, new Segment[0], false);
       }
     }
 
@@ -35,13 +35,7 @@ namespace FMGeometry
         if (this[i] is Line a && this[i + 1] is Line b && Math.Abs(Cross(a.End - a.Start, b.End - b.Start)) < 1e-9 * a.Length * b.Length
           && Dot(a.End - a.Start, b.End - b.Start) < 0)
         {
-          if (a.Start.FuzzyClose(b.End, 1e-9))
-          {
-            Remove(a);
-            Remove(b);
-          }
-          else
-            Replace(a, b, new[] { new Line(a.Start, b.End) }, false);
+          Replace(a, b, a.Start.FuzzyClose(b.End, 1e-9) ? new Segment[0] : new[] { new Line(a.Start, b.End) }, false);
           i = Math.Max(0, i - 1);
         }
         else
@@ -109,8 +103,11 @@ namespace FMGeometry
         for (int i = j - 1; i >= -1; i--)
           if ((i >= 0 || j < Count - 1) && vertex(i).FuzzyClose(vertex(j), epsilon))
           {
+            var v = vertex(i);
+            this[j].EndPoint = v;
+            if (j + 1 < Count || Closed)
+              this[(j + 1) % Count].StartPoint = v;
             var loop = ExtractRange(this[i + 1], this[j]);
-            loop.EndPoint = loop.StartPoint;
             loop.Closed = true;
             list.Add(loop);
             j = i;
@@ -196,17 +193,12 @@ namespace FMGeometry
     private static double Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
 
     /// <summary>
-    /// Put segs in place of the path's segments, keeping it closed
+    /// Put segs in place of the path's segments
     /// </summary>
     private void Reset(List<Segment> segs)
     {
-      if (segs.SequenceEqual(Segments))
-        return;
-      bool closed = Closed;
-      Clear();
-      AddRange(segs);
-      if (closed)
-        Closed = true;
+      if (!segs.SequenceEqual(Segments))
+        Replace(First, Last, segs, false);
     }
 
     /// <summary>
@@ -247,6 +239,8 @@ namespace FMGeometry
           else if (j - i > 2)
             break;
         }
+        if (best != segs[i])
+          (best.StartPoint, best.EndPoint) = (segs[i].StartPoint, segs[next - 1].EndPoint);
         res.Add(best);
         i = next;
       }
