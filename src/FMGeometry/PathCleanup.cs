@@ -70,8 +70,11 @@ namespace FMGeometry
     /// </summary>
     public void MergeArcs(double epsilon) => MergeRuns(epsilon, run =>
     {
-      double sweep = run.Sum(s => (s as Arc)?.SweepAngle ?? double.NaN);
-      return run[0] is Arc a && Math.Abs(sweep) <= 2 * Math.PI + 1e-9 ? new Arc(a.Center, a.Radius, a.StartAngle, sweep) : null;
+      if (!run.All(s => s is Arc))
+        return null;
+      var a = (Arc)run[0];
+      double sweep = run.Sum(s => ((Arc)s).SweepAngle);
+      return Math.Abs(sweep) <= 2 * Math.PI + 1e-9 ? new Arc(a.Center, a.Radius, a.StartAngle, sweep) : null;
     });
 
     /// <summary>
