@@ -10,17 +10,19 @@ namespace FMLayer.Tests
     [Fact]
     public void LayerPlotStepsEachPolyPenDownThenLiftsThenPlotsItsSubLayer()
     {
-      var outer = new SegPath(new Rect2(0, 0, 2, 2).Points(), true);
-      var hole = new SegPath(new Rect2(.5, .5, 1, 1).Points(), true);
-      var layer = new Layer(new Poly(new Shape(outer, new[] { hole })));
+      // The curve's x = t^3 runs three times faster at its end than on average
+      var poly = new Poly(new Rect2(0, 0, 2, 2));
+      var a = new Vector2(.5, .5);
+      poly.AddUnit(new Poly(new Curve(a, a, a, new Vector2(1.5, .5))));
+      var layer = new Layer(poly);
       var dev = new PlotDevice(Matrix2.ScaleMatrix(new Vector2(10, 10)));
       var m = layer.Plot(dev).ToList();
 
-      // 80 unit steps round the outer square, lift, move to the hole, 40 steps, lift
-      Assert.Equal(124, m.Count);
+      // 80 unit steps round the square, lift, move to the curve, 10 steps, lift
+      Assert.Equal(94, m.Count);
       Assert.Equal(new Vector3l(0, 0, 0), m[0].Cursor);
       Assert.Equal(new Vector3l(5, 5, 0), m[82].Cursor);
-      Assert.Equal(new[] { 81, 123 }, Enumerable.Range(0, m.Count).Where(i => m[i].Cursor.z == 1));
+      Assert.Equal(new[] { 81, 93 }, Enumerable.Range(0, m.Count).Where(i => m[i].Cursor.z == 1));
       Assert.Equal(new Vector3l(0, 0, 1), m[81].Cursor);
       Assert.All(m.Where((c, i) => i != 0 && i != 82 && c.Cursor.z == 0),
         c => Assert.Equal(1, Math.Max(Math.Abs(c.StepDir.x), Math.Abs(c.StepDir.y))));
