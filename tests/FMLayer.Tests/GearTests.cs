@@ -20,6 +20,8 @@ namespace FMLayer.Tests
       Assert.Equal(Enumerable.Repeat(10.0, 6), Radii(Back(rp)));
       rp.StarRadius = 5;
       Assert.Equal(Enumerable.Range(0, 12).Select(i => i % 2 == 0 ? 10.0 : 5.0), Radii(Back(rp)));
+      rp.CornerRadius = 1;
+      Assert.Equal(12, Back(rp).Path.Segments.OfType<Arc>().Count(a => Math.Abs(a.Radius - 1) < 1e-9));
       rp.BoreHoleDiameter = 4;
       var hole = (Poly)Back(rp).SubLayer.Units.Single();
       Assert.True(hole.Hole);
@@ -28,7 +30,7 @@ namespace FMLayer.Tests
       rp.RotateAt(Math.PI / 2, Vector2.Zero);
       Assert.True(rp.Bounds.Center.FuzzyClose(new Vector2(0, 5), 1e-6));
       var clone = (RegularPolygon)rp.Clone();
-      Assert.Equal((6, 10.0, 5.0, 0.0, 4.0), (clone.Sides, clone.Radius, clone.StarRadius, clone.CornerRadius, clone.BoreHoleDiameter));
+      Assert.Equal((6, 10.0, 5.0, 1.0, 4.0), (clone.Sides, clone.Radius, clone.StarRadius, clone.CornerRadius, clone.BoreHoleDiameter));
       Assert.True(clone.Bounds.Center.FuzzyClose(new Vector2(0, 5), 1e-6));
       var layer = new Layer(rp);
       var poly = (Poly)rp.Explode();
