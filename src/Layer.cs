@@ -958,7 +958,6 @@ namespace FMLayer
         var mat = rect.FitMatrix(pt.BackingUnit.Bounds);
         var scale = mat.Scaling;
         var sc = scale.MinXY;
-        pt.Height *= sc;
         pt.ScaleAt(sc,pt.BackingUnit.Bounds.Center);
         pt.Translate(rect.Center - pt.BackingUnit.Bounds.Center);
         pt.Style.FillColor = Color.Gray;

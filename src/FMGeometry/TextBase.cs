@@ -36,19 +36,19 @@ namespace FMGeometry
       FontFamily family = default;
       if (!new[] { Name, "Arial", "Helvetica", "Liberation Sans", "DejaVu Sans" }.Any(n => n != null && SystemFonts.TryGet(n, out family)))
         family = SystemFonts.Families.First();
-      family.TryGetMetrics((FontStyle)Style, out FontMetrics metrics);
-      return family.CreateFont(metrics.UnitsPerEm, (FontStyle)Style);
+      Font font = family.CreateFont(1, (FontStyle)Style);
+      return new Font(font, font.FontMetrics.UnitsPerEm);
     }
   }
 
   /// <summary>
-  /// Glyph outlines of a text in a font, in font units placed by LocalXform
+  /// Glyph outlines of a text in a font, in ems placed by LocalXform
   /// </summary>
   public class TextBase
   {
     private (string, string, GFontStyle) _Key;
     private List<Shape> _Shapes;
-    private double _Em, _Advance, _CapWidth;
+    private double _Advance, _CapWidth;
     private Rect2 _Ink;
 
     public TextBase(double height, string text, string family, GFontStyle style, double xscale, HorzAlignment horzAlign, VertAlignment vertAlign)
@@ -89,13 +89,13 @@ namespace FMGeometry
       Font font = Font.ToFont();
       TextOptions options = new TextOptions(font) { Dpi = 72 };
       HorizontalMetrics metrics = font.FontMetrics.HorizontalMetrics;
-      _Em = font.FontMetrics.UnitsPerEm;
+      double em = font.FontMetrics.UnitsPerEm;
       // The layout puts the first baseline half the line gap below the ascender.
-      Outlines outlines = new Outlines(metrics.Ascender - (metrics.LineHeight - _Em) / 2);
-      TextRenderer.RenderTextTo(outlines, Text ?? "", options);
+      Outlines outlines = new Outlines(metrics.Ascender - (metrics.LineHeight - em) / 2, em);
+      TextRenderer.RenderTextTo(outlines, Text, options);
       _Shapes = outlines.Shapes;
-      _Advance = TextMeasurer.MeasureAdvance(Text ?? "", options).Width;
-      _CapWidth = TextMeasurer.MeasureAdvance("M", options).Width;
+      _Advance = TextMeasurer.MeasureAdvance(Text, options).Width / em;
+      _CapWidth = TextMeasurer.MeasureAdvance("M", options).Width / em;
       _Ink = Rect2.Empty;
       _Shapes.ForEach(s => _Ink.Enclose(s.Path.Bounds));
     }
@@ -113,12 +113,13 @@ namespace FMGeometry
     }
 
     /// <summary>
-    /// Font units to Height, XScale and alignment
+    /// Ems to Height, XScale and alignment
     /// </summary>
     public Matrix2 LocalXform
     {
       get
       {
+        Layout();
         Vector2 scale = XYScale;
         double dx = HorzAlign switch { HorzAlignment.Center => -_Advance / 2, HorzAlignment.Right => -_Advance, _ => 0 };
         double dy = _Ink.IsEmpty ? 0 : VertAlign switch { VertAlignment.Top => -_Ink.Max.y, VertAlignment.Bottom => -_Ink.Min.y, VertAlignment.Center => -_Ink.Center.y, _ => 0 };
@@ -126,14 +127,7 @@ namespace FMGeometry
       }
     }
 
-    public Vector2 XYScale
-    {
-      get
-      {
-        Layout();
-        return new Vector2(Height / _Em * XScale, Height / _Em);
-      }
-    }
+    public Vector2 XYScale => new Vector2(Height * XScale, Height);
 
     /// <summary>
     /// A new line along the baseline over the advance
@@ -160,7 +154,7 @@ namespace FMGeometry
     }
 
     /// <summary>
-    /// Advance of a capital M in font units
+    /// Advance of a capital M in ems
     /// </summary>
     public double CapWidth
     {
@@ -179,15 +173,15 @@ namespace FMGeometry
       public readonly List<Shape> Shapes = new List<Shape>();
       private readonly List<SegPath> _Contours = new List<SegPath>();
       private readonly List<Segment> _Segs = new List<Segment>();
-      private readonly double _BaseLine;
+      private readonly double _BaseLine, _Em;
       private Vector2 _Pos;
 
-      public Outlines(double baseLine) => _BaseLine = baseLine;
+      public Outlines(double baseLine, double em) => (_BaseLine, _Em) = (baseLine, em);
 
       /// <summary>
-      /// Renderer point (y down) to font units (y up, baseline at 0)
+      /// Renderer point in font units (y down) to ems (y up, baseline at 0), rounded off the renderer's float noise
       /// </summary>
-      private Vector2 P(NV v) => new Vector2(v.X, _BaseLine - v.Y);
+      private Vector2 P(NV v) => new Vector2(Math.Round(v.X, 3) / _Em, Math.Round(_BaseLine - v.Y, 3) / _Em);
 
       private void Add(Segment seg)
       {

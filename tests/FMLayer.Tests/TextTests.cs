@@ -99,7 +99,7 @@ namespace FMLayer.Tests
 
       pt.Repeat = false;
       pt.Text = "IIIIIIIIII";
-      pt.HorizontalPosition = 0.9;
+      pt.HorizontalPosition = 0.95;
       int unwrapped = Letters();
       Assert.InRange(unwrapped, 1, 9);
       pt.Wrap = true;
