@@ -108,7 +108,7 @@ namespace FMLayer.Tests
     }
 
     [Fact]
-    public void LayerAddSizesTextAndPathTextToTheLayer()
+    public void LayerAddSizesTextAndPathTextToTheLayerOrContainingPoly()
     {
       var layer = new Layer(new Poly(new Rect2(0, 0, 200, 100)));
       var text = (Text)layer.Add(Layer.UnitKind.Text);
@@ -121,6 +121,15 @@ namespace FMLayer.Tests
         Assert.True(new Rect2(0, 0, 200, 100).Contains(b));
         Near(new Vector2(100, 50), b.Center, 3);
         Assert.Equal(1, Math.Max(b.Width / 181, b.Height / 81), 3);
+      }
+
+      var triangle = new Poly(new[] { new Vector2(0, 0), new Vector2(200, 0), new Vector2(100, 100) }, true);
+      triangle.SubLayer = new Layer();
+      foreach (var kind in new[] { Layer.UnitKind.Text, Layer.UnitKind.PathText })
+      {
+        Rect2 b = ((ProxyUnit)triangle.SubLayer.Add(kind)).BackingUnit.Bounds;
+        Assert.True(b.Width > 50);
+        Assert.All(b.Points(), p => Assert.Equal(CONTAIN.INSIDE, triangle.Path.Contains(p)));
       }
     }
   }
