@@ -63,9 +63,6 @@ namespace FMCore
     /// </summary>
     private static object ParseElement(Type type, XElement elem)
     {
-      if (type == typeof(GFont))
-        return GFont.Factory.Create(elem.Attribute("Name").Value, (double)Parse(typeof(double), elem.Attribute("Size")?.Value ?? "100", null),
-          (GFontStyle)Parse(typeof(GFontStyle), elem.Attribute("Style")?.Value ?? "Regular", null));
       if (type == typeof(IEnumerable<Segment>))
         return elem.Elements().Select(e => (Segment)Construct(typeof(Segment).Assembly.GetType("FMGeometry." + e.Name.LocalName), e)).ToList();
       if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))

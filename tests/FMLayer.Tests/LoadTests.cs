@@ -54,7 +54,7 @@ namespace FMLayer.Tests
       Assert.True(banner.Bold);
       Assert.True(banner.Poly.Hole);
       Assert.False(banner.Wrap);
-      Assert.True(banner.BackingUnit.Bounds.Width > 10);
+      Assert.Equal(4, ((Layer)banner.BackingUnit).Count);
 
       var rack = (RackGear)folder.Units[4];
       Assert.Equal(2, rack.Module);
