@@ -55,8 +55,6 @@ namespace FMGeometry
     public bool Contains(Rect2 rc) => !IsEmpty && !rc.IsEmpty &&
       rc.Min.x >= Min.x && rc.Min.y >= Min.y && rc.Max.x <= Max.x && rc.Max.y <= Max.y;
 
-    public bool Contains(Vector2 pt) => pt.x >= Min.x && pt.y >= Min.y && pt.x <= Max.x && pt.y <= Max.y;
-
     /// <summary>
     /// Grow each side by d (shrink when negative)
     /// </summary>
