@@ -205,22 +205,11 @@ namespace FMGeometry
     }
 
     /// <summary>
-    /// The start point and flattened points of segs
-    /// </summary>
-    private static List<Vector2> Points(IList<Segment> segs, double tolerance)
-    {
-      var pts = new List<Vector2> { segs[0].StartPoint };
-      foreach (var s in segs)
-        pts.AddRange(s.Flatten(tolerance));
-      return pts;
-    }
-
-    /// <summary>
     /// The one error check: every point of fit lies within epsilon of run, and every point of run within epsilon of fit
     /// </summary>
     private static bool Fits(Segment fit, List<Segment> run, double epsilon) =>
-      Points(new[] { fit }, epsilon / 8).All(p => run.Min(s => s.Distance(p)) <= epsilon) &&
-      Points(run, epsilon / 8).All(p => fit.Distance(p) <= epsilon);
+      Flatten(new[] { fit }, epsilon / 8).All(p => run.Min(s => s.Distance(p)) <= epsilon) &&
+      Flatten(run, epsilon / 8).All(p => fit.Distance(p) <= epsilon);
 
     /// <summary>
     /// Each greedy run of segments that join gives one segment (null: none) fitting the run within epsilon becomes that segment
@@ -255,7 +244,7 @@ namespace FMGeometry
     /// </summary>
     private static Arc ArcThrough(List<Segment> run, double epsilon)
     {
-      var p = Points(run, epsilon / 4);
+      var p = Flatten(run, epsilon / 4);
       int n = p.Count;
       Vector2 a = p[0], u = p[n / 3] - a, v = (p[0].FuzzyClose(p[n - 1], epsilon) ? p[2 * n / 3] : p[n - 1]) - a;
       double d = 2 * Cross(u, v), uu = Dot(u, u), vv = Dot(v, v);
@@ -282,7 +271,7 @@ namespace FMGeometry
     /// </summary>
     private static IEnumerable<Segment> Lines(Segment s, double len)
     {
-      var p = Points(new[] { s }, len / 100);
+      var p = Flatten(new[] { s }, len / 100);
       var at = new double[p.Count];
       for (int i = 1; i < p.Count; i++)
         at[i] = at[i - 1] + (p[i] - p[i - 1]).Length;

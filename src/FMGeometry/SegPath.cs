@@ -319,12 +319,18 @@ namespace FMGeometry
     /// <summary>
     /// Points from StartPoint through every segment's flattening: the one flattening routine
     /// </summary>
-    public List<Vector2> Flatten(double tolerance)
+    public List<Vector2> Flatten(double tolerance) => Flatten(_Segments, tolerance);
+
+    /// <summary>
+    /// The first segment's start, then each segment's flattening
+    /// </summary>
+    internal static List<Vector2> Flatten(IList<Segment> segs, double tolerance)
     {
       var pts = new List<Vector2>();
-      if (Count > 0)
-        pts.Add(StartPoint);
-      _Segments.ForEach(s => pts.AddRange(s.Flatten(tolerance)));
+      if (segs.Count > 0)
+        pts.Add(segs[0].StartPoint);
+      foreach (var s in segs)
+        pts.AddRange(s.Flatten(tolerance));
       return pts;
     }
 
