@@ -74,7 +74,7 @@ namespace FMGeometry
     }
 
     /// <summary>
-    /// target when ok there, else the radius nearest it from good on that ok holds for
+    /// target when ok there, else the value nearest it from good on that ok holds for
     /// </summary>
     private static double Limit(double good, double target, Func<double, bool> ok)
     {
@@ -107,14 +107,7 @@ namespace FMGeometry
       int j = 0;
       if (r > 1e-6)
       {
-        for (int i = 0; i < 50; i++)
-        {
-          double mid = (lo + hi) / 2;
-          if (gap(mid) > 0)
-            lo = mid;
-          else
-            hi = mid;
-        }
+        lo = Limit(lo, hi, t => gap(t) > 0);
         c = center(lo, r);
         tp = foot(c);
         (_, j, f) = Nearest(flank, c);
@@ -143,8 +136,8 @@ namespace FMGeometry
       var best = (d: double.MaxValue, j: 0, p: c);
       for (int j = 0; j + 1 < pts.Count; j++)
       {
-        Vector2 a = pts[j], ab = pts[j + 1] - a, ac = c - a;
-        var p = a + ab * Math.Clamp((ac.x * ab.x + ac.y * ab.y) / (ab.x * ab.x + ab.y * ab.y), 0, 1);
+        var chord = new Line(pts[j], pts[j + 1]);
+        var p = chord.TtoPoint(chord.NearestT(c));
         if ((p - c).Length < best.d)
           best = ((p - c).Length, j, p);
       }
