@@ -36,8 +36,12 @@ namespace FMLayer
     public double OuterDiameter {
       get => _OuterDiameter;
       set {
-        // A rim too small for the teeth shrinks the module, so the gear fits the size it is given.
-        if (value < MinOuterDiameter) Module *= value / MinOuterDiameter;
+        // A rim too small for the teeth shrinks the module and the clearance alike, so the gear fits the size it is given.
+        if (value < MinOuterDiameter) {
+          double scale = value / MinOuterDiameter;
+          Module *= scale;
+          Clearance *= scale;
+        }
         SetProperty(ref _OuterDiameter, Math.Max(value, MinOuterDiameter));
       }
     }

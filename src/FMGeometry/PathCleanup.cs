@@ -32,16 +32,25 @@ namespace FMGeometry
       Condense(1e-9);
       for (int i = 0; i + 1 < Count;)
       {
-        if (this[i] is Line a && this[i + 1] is Line b && Math.Abs(Cross(a.End - a.Start, b.End - b.Start)) < 1e-9 * a.Length * b.Length
-          && Dot(a.End - a.Start, b.End - b.Start) < 0)
+        if (IsSpike(this[i], this[i + 1]))
         {
-          Replace(a, b, a.Start.FuzzyClose(b.End, 1e-9) ? new Segment[0] : new[] { new Line(a.Start, b.End) }, false);
+          var (a, b) = (this[i], this[i + 1]);
+          Replace(a, b, a.StartPoint.FuzzyClose(b.EndPoint, 1e-9) ? new Segment[0] : new[] { new Line(a.StartPoint, b.EndPoint) }, false);
           i = Math.Max(0, i - 1);
+        }
+        else if (_Closed && i + 2 == Count && Count > 2 && IsSpike(Last, First))
+        {
+          // The seam of a closed path is a joint too: start at the last segment to trim it
+          SetFirst(Last);
+          i = 0;
         }
         else
           i++;
       }
     }
+
+    private static bool IsSpike(Segment s, Segment t) => s is Line a && t is Line b
+      && Math.Abs(Cross(a.End - a.Start, b.End - b.Start)) < 1e-9 * a.Length * b.Length && Dot(a.End - a.Start, b.End - b.Start) < 0;
 
     /// <summary>
     /// Condense, Trim and SmoothLines in one
@@ -217,8 +226,25 @@ namespace FMGeometry
     private void MergeRuns(double epsilon, Func<List<Segment>, Segment> join)
     {
       var segs = Segments.ToList();
+      var (res, last) = Runs(segs, epsilon, join);
+      // The seam of a closed path is a joint too: start at the last run when that lets it go on over the seam
+      if (_Closed && last > 0)
+      {
+        var (turned, _) = Runs(segs.Skip(last).Concat(segs.Take(last)).ToList(), epsilon, join);
+        if (turned.Count < res.Count)
+          res = turned;
+      }
+      Reset(res);
+    }
+
+    /// <summary>
+    /// The merged runs of segs, and the index where the last run starts
+    /// </summary>
+    private static (List<Segment>, int) Runs(List<Segment> segs, double epsilon, Func<List<Segment>, Segment> join)
+    {
       var res = new List<Segment>();
-      for (int i = 0; i < segs.Count;)
+      int i = 0, last = 0;
+      while (i < segs.Count)
       {
         Segment best = segs[i];
         int next = i + 1;
@@ -234,9 +260,9 @@ namespace FMGeometry
         if (best != segs[i])
           (best.StartPoint, best.EndPoint) = (segs[i].StartPoint, segs[next - 1].EndPoint);
         res.Add(best);
-        i = next;
+        (last, i) = (i, next);
       }
-      Reset(res);
+      return (res, last);
     }
 
     /// <summary>

@@ -368,7 +368,8 @@ namespace FMGeometry
     }
 
     /// <summary>
-    /// The other path lies wholly inside this one: every point of its flattening inside or on, not all on
+    /// The other path lies wholly inside this one: every point of its flattening, and the middle of each piece
+    /// of its edges between crossings with this path, inside or on, not all on
     /// </summary>
     public bool Contains(SegPath path)
     {
@@ -377,7 +378,23 @@ namespace FMGeometry
       if (path.Count == 0 || !b.Contains(path.Bounds))
         return false;
       var poly = Flatten(ContainTolerance);
-      var cs = path.Flatten(ContainTolerance).Select(p => Contains(p, poly)).ToList();
+      var pts = path.Flatten(ContainTolerance);
+      var cs = pts.Select(p => Contains(p, poly)).ToList();
+      for (int i = 1; i < pts.Count && !cs.Contains(CONTAIN.OUTSIDE); i++)
+      {
+        Vector2 a = pts[i - 1], d = pts[i] - a;
+        var ts = new List<double> { 0, 1 };
+        for (int j = 1; j < poly.Count; j++)
+        {
+          // parallel edges give infinite or NaN parameters, which fail the range test
+          Vector2 c = poly[j - 1] - a, e = poly[j] - poly[j - 1];
+          double den = Cross(d, e), t = Cross(c, e) / den, u = Cross(c, d) / den;
+          if (t > 0 && t < 1 && u >= 0 && u <= 1)
+            ts.Add(t);
+        }
+        ts.Sort();
+        cs.AddRange(ts.Skip(1).Select((t, k) => Contains(a + d * ((ts[k] + t) / 2), poly)));
+      }
       return !cs.Contains(CONTAIN.OUTSIDE) && cs.Contains(CONTAIN.INSIDE);
     }
 

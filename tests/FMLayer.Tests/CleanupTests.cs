@@ -35,8 +35,13 @@ namespace FMLayer.Tests
     }
 
     [Fact]
-    public void SmoothLinesJoinsCollinearLines() =>
+    public void SmoothLinesJoinsCollinearLines()
+    {
       Assert.Equal("LLLL", Kinds(Run(P(true, 0, 0, 5, 0, 10, 0, 10, 5, 10, 10, 0, 10), l => l.SmoothLines(.01), 1e-9)));
+      var p = P(true, 2, 0, 10, 0, 10, 10, 0, 10, 0, 0);
+      p.SmoothLines(.01);
+      Assert.True(p.Count == 4 && p.Length == 40);
+    }
 
     [Fact]
     public void SmoothArcsMakesA36GonACircle()
@@ -72,6 +77,9 @@ namespace FMLayer.Tests
       var p = P(false, 0, 0, 5, 0, 5, 5, 5, 0, 10, 0);
       new Layer(p).Trim();
       Assert.True(p.Count == 2 && p.Path.Bounds.Height == 0);
+      var seam = P(true, 8, 0, 0, 0, 0, 2, 5, 2, 5, 0);
+      seam.Trim();
+      Assert.True(seam.Count == 4 && seam.Path.Bounds.Equals(new Rect2(0, 0, 5, 2)));
     }
 
     [Fact]

@@ -75,6 +75,8 @@ namespace FMLayer.Tests
       Assert.True(hole.Hole);
       Assert.Equal(28, hole.Path.Flatten(1e-4).Min(p => p.Length), 6);
       Assert.Equal(32.25, hole.Path.Flatten(1e-4).Max(p => p.Length), 6);
+      var small = new InternalGear { OuterDiameter = 10 };
+      Assert.True(Math.Abs(small.OuterDiameter - 10) < 1e-9 && small.ClearanceRange.Contains(small.Clearance));
 
       var rack = new RackGear { Module = 2, NumberOfTeeth = 5, Height = 3 };
       Assert.Equal(1.1 * rack.WholeDepth, rack.Height, 9);

@@ -69,6 +69,9 @@ namespace FMLayer.Tests
       var m = new Layer(Sq(1, 1, 1, "s"), Sq(0, 0, 5, "b"));
       m.SetPaintOrder();
       Assert.Equal("bs", Names(m));
+      Poly u = new Poly(new[] { V(0, 0), V(30, 0), V(30, 30), V(20, 30), V(20, 10), V(10, 10), V(10, 30), V(0, 30) }, true), bridge = new Poly(new Rect2(2, 20, 26, 5));
+      var n = new Layer(bridge, u).Nest();
+      Assert.Equal((false, 2, true), (u.Path.Contains(bridge.Path), n.Count, u.Path.Contains(new Poly(new Rect2(0, 0, 30, 5)).Path)));
     }
 
     [Fact]
