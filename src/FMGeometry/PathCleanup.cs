@@ -32,9 +32,9 @@ namespace FMGeometry
       Condense(1e-9);
       for (int i = 0; i + 1 < Count;)
       {
-        if (IsSpike(this[i], this[i + 1]))
+        var (a, b) = (this[i], this[i + 1]);
+        if (IsSpike(a, b))
         {
-          var (a, b) = (this[i], this[i + 1]);
           Replace(a, b, a.StartPoint.FuzzyClose(b.EndPoint, 1e-9) ? new Segment[0] : new[] { new Line(a.StartPoint, b.EndPoint) }, false);
           i = Math.Max(0, i - 1);
         }
