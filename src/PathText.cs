@@ -258,11 +258,11 @@ namespace FMLayer
  
       /// <summary>
       /// Lays out one letter at a time, centring each on the path point half its width past the
-      /// previous gap. Returns null when there is no outline or it is empty.
+      /// previous gap. Returns null when there is no outline, it is empty or there is no text.
       /// </summary>
       private Layer Build()
         {
-        if (Poly == null || Poly.Count == 0)
+        if (Poly == null || Poly.Count == 0 || string.IsNullOrEmpty(Text))
           return null;
         Layer path = new Layer();
         PathCursor pc = new PathCursor(Poly.Path, HorizontalPosition);
@@ -283,7 +283,7 @@ namespace FMLayer
         bool done;
         do
          {
-          // Text must be non-empty here; an empty or null Text would throw.
+          // Text is non-empty here.
           char c = Text[cinx];
           TextBase.Text = c.ToString();
           List<Shape> _shapes = TextBase.Path;
@@ -375,10 +375,10 @@ namespace FMLayer
 
       public override Unit GetBackingUnit()
         {
-        // Returns a copy of the cached layout set counter-clockwise; Path is null when the outline
-        // is missing or empty.
+        // Returns a copy of the cached layout set counter-clockwise, or an empty layer when there
+        // is no layout.
         Layer result;
-        result = Path.Clone() as Layer;
+        result = Path?.Clone() as Layer ?? new Layer();
         result.SetDirection(DIR.CCW);
         result.Parent = this;
         return result;
@@ -410,7 +410,7 @@ namespace FMLayer
 
       public override System.Collections.Generic.IEnumerable<ISelectable> MarqueeSelect(Rect2 marquee)
       {
-        if (Poly == null)
+        if (!Visible || Poly == null)
           return Enumerable.Empty<ISelectable>();
         // Selects the whole element only when the marquee holds all its bounds; otherwise only the
         // outline's parts are tested.

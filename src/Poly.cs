@@ -219,7 +219,7 @@ namespace FMLayer
 			: this(new SegPath(list))
 		{ }
 
-		public Poly(Vector2 v)
+		public Poly(Vector2 v) : this()
 		{ AddCloudPoint(v); }
 
 		public Poly(IEnumerable<Segment> list)
@@ -752,18 +752,18 @@ namespace FMLayer
 			// sublayer's nearest hit is a segment outside the radius.
 			if (dist <= subdist || (subdist > radius && element is Segment))
 			{
-				// A click outside a closed outline and beyond the radius still selects the whole
+				// A click inside a closed outline and beyond the radius still selects the whole
 				// poly, with the true distance returned, so callers can rank it against other
 				// units.
 				if (Closed && dist > radius)
 				{
-					if (Path.Contains(point) == CONTAIN.OUTSIDE)
+					if (Path.Contains(point) == CONTAIN.INSIDE)
 					{
 						element = this;
 						return dist;
 					}
 				}
-				// A miss on an open path, or inside a closed one, selects nothing and reports
+				// A miss on an open path, or outside a closed one, selects nothing and reports
 				// double.MaxValue.
 				if (dist > radius)
 				{
@@ -1196,6 +1196,7 @@ namespace FMLayer
 
 			// Remove the sublayer and reattach it to the outer poly later so that ConnectedLine style bubbling
 			// operations act on the outer line only
+			var subLayer = SubLayer;
 			var holes = SubLayer?.Units.ToList();
 			SubLayer = null;
 
@@ -1205,6 +1206,7 @@ namespace FMLayer
 			}
 			catch (Exception)
 			{
+				SubLayer = subLayer;
 				Style = new Style
 				{
 					LineColor = Color.Red,
@@ -1281,11 +1283,10 @@ namespace FMLayer
 			{
 				// Only units that were not old children are new fill pieces and get the fill
 				// style; the old children keep their own.
-				if (holes != null)
-					foreach (var u in l.Units)
-						if (!holes.Contains(u))
-							// Probably incorrect for any cases other than 'Contract' where a line is split as a result of 'Contract'
-							u.Style = new Style { LineColor = Color.Transparent, FillColor = fillColor, Visible = Style.Visible };
+				foreach (var u in l.Units)
+					if (holes?.Contains(u) != true)
+						// Probably incorrect for any cases other than 'Contract' where a line is split as a result of 'Contract'
+						u.Style = new Style { LineColor = Color.Transparent, FillColor = fillColor, Visible = Style.Visible };
 
 				l.Purify();
 			}

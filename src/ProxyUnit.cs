@@ -154,8 +154,8 @@ namespace FMLayer
       return dist;
     }
     public override IEnumerable<ISelectable> MarqueeSelect(Rect2 marquee) {
-      // Only fully enclosed items are selected; partial overlap never selects a proxy.
-      if (marquee.Contains(Bounds)) {
+      // Only fully enclosed visible items are selected; partial overlap never selects a proxy.
+      if (Visible && marquee.Contains(Bounds)) {
         yield return this;
       }
     }

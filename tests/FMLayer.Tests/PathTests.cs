@@ -53,6 +53,8 @@ namespace FMLayer.Tests
       var pc = (Poly)((Layer)new Layer(p).Clone()).First;
       Assert.NotSame(p.SubLayer.First, pc.SubLayer.First);
       Assert.Equal((p.Bounds, "q", V(9, 9)), (pc.Bounds, pc.SubLayer.First.Name, pc.Cloud.Single()));
+      var dot = new Poly(V(3, 4));
+      Assert.Equal((0, false, true, V(3, 4)), (dot.Count, dot.Closed, dot.Bounds.IsEmpty, dot.Cloud.Single()));
       Assert.Equal((0, root, 7, 0), (inner.Count, k.DetachAndClearTree(), root.RemoveAll().Count, root.Count));
     }
 
@@ -131,7 +133,8 @@ namespace FMLayer.Tests
       var l = new Layer(outer, hidden);
       Assert.Equal(.1, l.PointSelect(V(5, -.1), out var sel, .5), 9);
       Assert.Same(outer.First, sel);
-      Assert.Equal((12.0, outer), (l.PointSelect(V(22, 2), out sel, .5), sel));
+      Assert.Equal((1.0, outer), (l.PointSelect(V(1, 5), out sel, .5), sel));
+      Assert.Equal((double.MaxValue, null), (l.PointSelect(V(22, 2), out sel, .5), sel));
       l.PointSelect(V(3.2, 5), out sel, .5);
       Assert.Same(hole.Last, sel);
       Assert.Equal(new ISelectable[] { hole, outer }, l.MarqueeSelect(new Rect2(-1, -1, 12, 12)));
@@ -139,6 +142,9 @@ namespace FMLayer.Tests
       var segs = l.MarqueeSelect(new Rect2(-1, -1, 12, 2)).ToList();
       Folder.HitSegments = false;
       Assert.Same(outer.First, segs.Single());
+      var proxies = new ProxyUnit[] { new RegularPolygon { Sides = 4, Radius = 1 }, new PathText(Sq(0, 0, 5), "A", "DejaVu Sans", GFontStyle.Regular, 2) };
+      foreach (var proxy in proxies) proxy.Visible = false;
+      Assert.All(proxies, u => Assert.Empty(u.MarqueeSelect(new Rect2(-20, -20, 40, 40))));
       Assert.Same(outer.Path[2], outer.ChildFromIndex(outer.ChildIndex(outer.Path[2])));
       Assert.Same(outer.SubLayer, outer.ChildFromIndex(outer.ChildIndex(outer.SubLayer)));
     }

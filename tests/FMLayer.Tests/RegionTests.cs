@@ -106,16 +106,32 @@ namespace FMLayer.Tests
       Assert.Equal((Color.Red, 64.0), (shrunk.Style.FillColor, Area(shrunk)));
       Assert.Equal(100, Area(u[4]), 6);
       Assert.False(u[4].RenderStyle().LineStyleEnabled);
+
+      var lone = Line(Sq(0, 0, 10, Color.Red), Color.Blue, 2);
+      lone.AddUnit(Sq(4, 4, 2, Color.Red));
+      Assert.Same(lone, lone.Purify());
+      Assert.Single(lone.SubLayer.Units);
     }
 
     [Fact]
     public void ContractSplitsOrVanishes()
     {
-      var dumbbell = Fill(Pts(true, 0, 0, 10, 0, 10, 4, 20, 4, 20, 0, 30, 0, 30, 10, 20, 10, 20, 6, 10, 6, 10, 10, 0, 10), Color.Red);
+      var bellXY = new double[] { 0, 0, 10, 0, 10, 4, 20, 4, 20, 0, 30, 0, 30, 10, 20, 10, 20, 6, 10, 6, 10, 10, 0, 10 };
+      var dumbbell = Fill(Pts(true, bellXY), Color.Red);
       var small = Sq(40, 0, 2, Color.Red);
       new Layer(dumbbell, small);
       Assert.Equal(2, Assert.IsType<Layer>(dumbbell.Contract(2)).Count);
       Assert.Null(small.Contract(2));
+
+      var bell = Fill(Pts(true, bellXY), Color.Red);
+      bell.Style.LineColor = Color.Blue;
+      bell.Style.LineWidth = 4;
+      var plate = Sq(-10, -10, 50, Color.Blue);
+      plate.AddUnit(bell);
+      new Layer(plate);
+      var pieces = Assert.IsType<Layer>(bell.Purify()).Units.Cast<Poly>().ToList();
+      Assert.Equal(2, pieces.Count);
+      Assert.All(pieces, p => Assert.Equal((Color.Red, false, 36.0), (p.Style.FillColor, p.RenderStyle().LineStyleEnabled, Area(p))));
     }
 
     [Fact]

@@ -105,6 +105,10 @@ namespace FMLayer.Tests
       pt.Wrap = true;
       Assert.Equal(10, Letters());
       Assert.InRange(Ink().Min.x, 0, 10);
+
+      pt.Text = "";
+      Assert.Equal(0, Letters());
+      Assert.Empty(new PathText().BackingUnit.FirstPolys());
     }
 
     [Fact]
