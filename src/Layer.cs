@@ -774,12 +774,12 @@ namespace FMLayer
 
     public Layer Collapse()
     {
-      void coll(Layer l) //Collapse all the lower layers
+      void collapseLayers(Layer l) //Collapse all the lower layers
       {
         Layer[] lays = l.Units.OfType<Layer>().ToArray();
         foreach (Layer lay in lays)
         {
-          coll(lay);
+          collapseLayers(lay);
           // Each sublayer's units go in right after the sublayer itself, so draw order is kept
           // when the sublayer is removed.
           l.Transfer(lay, lay); //Remove layers to make this a flat list
@@ -788,7 +788,7 @@ namespace FMLayer
       }
 
       using (SuppressChange)
-        coll(this);
+        collapseLayers(this);
       return this;
     }
     #endregion

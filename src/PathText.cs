@@ -286,10 +286,10 @@ namespace FMLayer
           // Text is non-empty here.
           char c = Text[cinx];
           TextBase.Text = c.ToString();
-          List<Shape> _shapes = TextBase.Path;
+          List<Shape> shapes = TextBase.Path;
           // Glyphs with no outline, such as a space, keep their padded baseline so they still take
           // up width.
-          Line bl = _shapes.Count > 0 ? TextBase.UnpaddedBaseLine : TextBase.BaseLine;
+          Line bl = shapes.Count > 0 ? TextBase.UnpaddedBaseLine : TextBase.BaseLine;
           bl.Transform(TextBase.LocalXform);
           double textHalfWidth = bl.Length / 2;
           // The first half step moves to the letter centre; if the path runs out, the letter is
@@ -302,7 +302,7 @@ namespace FMLayer
           // The second half step reaches the letter's far edge; done records whether the path ran
           // out there.
           done = Increment(textHalfWidth, pc, ref wrapped);
-          if (_shapes.Count > 0)
+          if (shapes.Count > 0)
            {
             Vector2 lp = pr.Seg.TtoPoint(pr.T);
             Vector2 offset = pr.Seg.NormalAtT(pr.T);
@@ -320,9 +320,9 @@ namespace FMLayer
             mat.Translate(delta, true);
             // Order matters: apply the glyph's own transform first so the baseline measured above
             // lines up, then place it on the path.
-            _shapes.Do(s => s.Transform(TextBase.LocalXform));
-            _shapes.Do(s => s.Transform(mat));
-            _shapes.Do(s => path.AddUnit(new Poly(s, false)));
+            shapes.Do(s => s.Transform(TextBase.LocalXform));
+            shapes.Do(s => s.Transform(mat));
+            shapes.Do(s => path.AddUnit(new Poly(s, false)));
             }
 
           cinx += XScale > 0 ? 1 : -1;
@@ -393,12 +393,12 @@ namespace FMLayer
           }
         // Whichever of this element or its outline is nearer to the point wins; a tie goes to the
         // whole element.
-        double temp = base.PointSelect(point, out _, radius);
-        double tmp = Poly.PointSelect(point, out selectable, radius);
-        if (tmp < temp)
-          return tmp;
+        double dist = base.PointSelect(point, out _, radius);
+        double polyDist = Poly.PointSelect(point, out selectable, radius);
+        if (polyDist < dist)
+          return polyDist;
         selectable = this;
-        return temp;
+        return dist;
         }
 
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]

@@ -1115,7 +1115,7 @@ namespace FMLayer
 				var joinType = compStyle.LineJoin.GetValueOrDefault();
 				// The miter limit is never below 1; with none set it is 10, so a limit of 0.5 is
 				// used as 1.
-				var miterReduction = Max(1, compStyle.MiterLimit ?? 10);
+				var miterLimit = Max(1, compStyle.MiterLimit ?? 10);
 
 
 				var hasFill = rStyle.FillStyleEnabled;
@@ -1128,7 +1128,7 @@ namespace FMLayer
 					Poly expandedPath;
 					try
 					{
-						expandedPath = Expand(totalWidth / 2, joinType, miterReduction, compStyle.StartCap.GetValueOrDefault(), compStyle.EndCap.GetValueOrDefault());
+						expandedPath = Expand(totalWidth / 2, joinType, miterLimit, compStyle.StartCap.GetValueOrDefault(), compStyle.EndCap.GetValueOrDefault());
 					}
 					catch (Exception)
 					{
@@ -1145,7 +1145,7 @@ namespace FMLayer
 						Poly expandedPath;
 						try
 						{
-							expandedPath = Expand(totalWidth / 2, joinType, miterReduction);
+							expandedPath = Expand(totalWidth / 2, joinType, miterLimit);
 						}
 						catch (Exception)
 						{
@@ -1164,21 +1164,21 @@ namespace FMLayer
 					if (!samePolyFillColor)
 					{
 						// outer line and inner fill
-						return PurifyOutline(totalWidth, compStyle.LineColor, rStyle.FillColor, joinType, miterReduction);
+						return PurifyOutline(totalWidth, compStyle.LineColor, rStyle.FillColor, joinType, miterLimit);
 					}
 
 					// Lines are the same as lower layer fill, but the fill is different
 					// Shrink the canvas to accomodate the line
 
-					return PurifyContract(totalWidth, rStyle.FillColor, joinType, miterReduction);
+					return PurifyContract(totalWidth, rStyle.FillColor, joinType, miterLimit);
 				}
 
 				if (samePolyFillColor)
 				{
 					// Shrink fill
-					return PurifyContract(totalWidth, Color.Transparent, joinType, miterReduction);
+					return PurifyContract(totalWidth, Color.Transparent, joinType, miterLimit);
 				}
-				return PurifyOutline(totalWidth, compStyle.LineColor, Color.Empty, joinType, miterReduction);
+				return PurifyOutline(totalWidth, compStyle.LineColor, Color.Empty, joinType, miterLimit);
 			}
 
 			SubLayer?.Purify();
@@ -1266,20 +1266,20 @@ namespace FMLayer
 		{
 			var holes = SubLayer?.Units.ToList();
 
-			Unit expandedPath;
+			Unit contracted;
 
 			try
 			{
 				// Half the width is used because the stroke is centred on the path; a width of 4
 				// moves the fill edge in by 2.
-				expandedPath = Contract(width / 2, lineJoin, miterLimit);
+				contracted = Contract(width / 2, lineJoin, miterLimit);
 			}
 			catch (Exception)
 			{ Style = new Style() { LineColor = Color.Red, LineWidth = -5, Visible = Style.Visible }; return this; }
 
-			if (expandedPath is Poly outerPoly) 
-				outerPoly.Style = new Style { LineColor = Color.Transparent, FillColor = fillColor, Visible = Style.Visible };
-			else if (expandedPath is Layer l)
+			if (contracted is Poly fillPoly) 
+				fillPoly.Style = new Style { LineColor = Color.Transparent, FillColor = fillColor, Visible = Style.Visible };
+			else if (contracted is Layer l)
 			{
 				// Only units that were not old children are new fill pieces and get the fill
 				// style; the old children keep their own.
@@ -1290,7 +1290,7 @@ namespace FMLayer
 
 				l.Purify();
 			}
-			return expandedPath;
+			return contracted;
 
 		}
 

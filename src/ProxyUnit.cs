@@ -46,13 +46,13 @@ namespace FMLayer
     public virtual Unit Explode() {
       // Materialised before ReplaceUnit so the polys are taken from the backing unit while this
       // proxy is still in its layer.
-      var updated = FirstPolys().ToList();
+      var polys = FirstPolys().ToList();
       // Each exploded shape gets its own copy of the style, so later edits to one do not affect
       // the others.
-      updated.Do(p=> p.Style = Style.Clone());
-      ParentLayer.ReplaceUnit(this, updated);
+      polys.Do(p=> p.Style = Style.Clone());
+      ParentLayer.ReplaceUnit(this, polys);
       // Throws if the backing unit yields no polys, since First is called on an empty list.
-      return updated.First();
+      return polys.First();
     }
 
     #region Inheritable

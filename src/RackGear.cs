@@ -105,8 +105,8 @@ namespace FMLayer
       RackGear gear = new RackGear();
       // The local function runs inside GearValidate for the rack-only checks; returning null means
       // the height is acceptable.
-      return GearValidate(gear, module, numberOfTeeth, pressureAngle, filletRadius, clearance, genunique);
-      string genunique() {
+      return GearValidate(gear, module, numberOfTeeth, pressureAngle, filletRadius, clearance, checkHeight);
+      string checkHeight() {
         // Uses a fresh default gear, so the minimum reflects whatever module GearValidate has
         // applied to it first.
         if (!gear.HeightRange.Contains(height)) return $"Height value must be {gear.HeightRange.Min} mm or higher";
@@ -117,8 +117,8 @@ namespace FMLayer
 
     public static Folder RackGearToFolder(double module, int numberOfTeeth, double pressureAngle, double filletRadius, double clearance, double height) {
       RackGear gear = new RackGear();
-      return GearToFolder(gear, module, numberOfTeeth, pressureAngle, filletRadius, clearance, genunique);
-      void genunique() {
+      return GearToFolder(gear, module, numberOfTeeth, pressureAngle, filletRadius, clearance, setHeight);
+      void setHeight() {
         gear.Height = height;
       }
     }

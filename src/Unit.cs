@@ -332,11 +332,11 @@ namespace FMLayer
           return poly.DetachAndClearTree();
           }
         }
-      else if (parent is Layer largeP)
+      else if (parent is Layer layer)
         {
-        if (largeP.Count == 0)
+        if (layer.Count == 0)
           {
-          return largeP.DetachAndClearTree();
+          return layer.DetachAndClearTree();
           }
         }
 
