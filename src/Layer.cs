@@ -190,9 +190,9 @@ namespace FMLayer
     void AddUnit(Unit unit)
     {
       // A Folder is unpacked and only its units are added.
-      if (unit is Folder)
+      if (unit is Folder folder)
       {
-        AddRange((unit as Folder)!.Units);
+        AddRange(folder.Units);
       }
       else
       {
@@ -851,7 +851,7 @@ namespace FMLayer
           Style.ClearLineStyles(false);
       // Holes are left out of the fill comparison so their fill does not stop the outline fills
       // being lifted.
-      styles = Units.Where(u => !(u is Poly poly && poly.Hole)).Select(u => u!.Style);//ignore holes
+      styles = Units.Where(u => !(u is Poly poly && poly.Hole)).Select(u => u.Style);//ignore holes
       OptimizeProperty(Style, styles, s => s.FillColor, (a, b) => ColorHelper.Matches(a, b), Color.Empty, (s, v) => { s.FillColor = v; });
       OptimizeProperty(Style, styles, s => s.Top, (a, b) => a == b, null, (s, v) => { s.Top = v; });
       OptimizeProperty(Style, styles, s => s.Bottom, (a, b) => a == b, null, (s, v) => { s.Bottom = v; });

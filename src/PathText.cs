@@ -408,7 +408,7 @@ namespace FMLayer
         set => this.Translate(value - Center);
         }
 
-      public override System.Collections.Generic.IEnumerable<ISelectable> MarqueeSelect(Rect2 marquee)
+      public override IEnumerable<ISelectable> MarqueeSelect(Rect2 marquee)
       {
         if (!Visible || Poly == null)
           return Enumerable.Empty<ISelectable>();

@@ -340,7 +340,7 @@ namespace FMLayer
 				for (;;)
 				{
 					if ((p = p.Parent) == null) return null;
-					if (p is Poly) return (Poly)p;
+					if (p is Poly poly) return poly;
 				}
 			}
 		}
@@ -359,7 +359,7 @@ namespace FMLayer
 				while (true)
 				{
 					if ((p = p.Parent) == null) return null;
-					if (p is Poly && !(p as Poly).Hole) return (Poly)p;
+					if (p is Poly poly && !poly.Hole) return poly;
 				}
 			}
 		}
@@ -391,7 +391,7 @@ namespace FMLayer
 		public ProxyUnit OwnerProxy()
 		{
 			for (var p = Parent; p != null; p = p.Parent)
-				if (p is ProxyUnit) return p as ProxyUnit;
+				if (p is ProxyUnit proxy) return proxy;
 
 			return null;
 		}
@@ -688,8 +688,8 @@ namespace FMLayer
 
 			using (SuppressChange)
 			{
-				First.ConnectSeg((Layer)Folder);
-				Last.ConnectSeg((Layer)Folder);
+				First.ConnectSeg(Folder);
+				Last.ConnectSeg(Folder);
 			}
 		}
 
@@ -918,7 +918,7 @@ namespace FMLayer
 				{
 					// Filled children are taken out of the fill because they draw over it with
 					// their own coverage.
-					var coverage = SubLayer.FirstPolys().Where<Poly>(p => !p.Hole).SelectMany(p => p.Coverage())
+					var coverage = SubLayer.FirstPolys().Where(p => !p.Hole).SelectMany(p => p.Coverage())
 	                        .ToList();
 
 					var result = Shape.Not(border, coverage);
@@ -1365,7 +1365,7 @@ namespace FMLayer
 
 			// Contract can split the fill into several pieces or erase it; one piece replaces this
 			// poly directly, none replaces it with null, several replace it with a layer.
-			Unit rv = layer.Count == 1 ? layer.First : layer.Count == 0 ? null : (Unit)layer;
+			Unit rv = layer.Count == 1 ? layer.First : layer.Count == 0 ? null : layer;
 			Parent.ReplaceUnit(this, new Unit[] { rv });
 			return rv;
 		}

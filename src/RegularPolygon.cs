@@ -174,7 +174,7 @@ namespace FMLayer
       (unit as RegularPolygon).StarRadius = StarRadius;
       (unit as RegularPolygon).CornerRadius = CornerRadius;
       (unit as RegularPolygon).BoreHoleDiameter = BoreHoleDiameter;
-      return unit as RegularPolygon;
+      return unit;
     }
 
     public override Unit Clone() {
