@@ -72,8 +72,7 @@ namespace FMLayer
 
     public Layer CloneSettings()
     {
-      var ret = new Layer();
-      return (Layer)CopySettings(ret);
+      return (Layer)CopySettings(new Layer());
     }
 
     #endregion
@@ -96,8 +95,7 @@ namespace FMLayer
 
     public override int ChildIndex(object child)
     {
-      Unit? u = child as Unit;
-      if (u == null)
+      if (child is not Unit u)
         throw new ArgumentException("ChildIndex: must be Unit");
       return Units.IndexOf(u);
     }
@@ -152,8 +150,7 @@ namespace FMLayer
 
     public void RemovePolys(Func<Poly, bool> action)
     {
-      List<Poly> lst = Units.OfType<Poly>().Where(p => action(p)).ToList();
-      Remove(lst);
+      Remove(Units.OfType<Poly>().Where(p => action(p)).ToList());
     }
 
     public List<Unit> RemoveAll()
@@ -167,8 +164,7 @@ namespace FMLayer
 
     public override object? DetachChild(object? sel)
     {
-      Unit? unit = sel as Unit;
-      if (unit != null)
+      if (sel is Unit unit)
         Remove(unit);
       return sel;
     }
@@ -668,8 +664,7 @@ namespace FMLayer
         return ret;
       foreach (Unit unit in Units)
       {
-        ISelectable? select;
-        double dist = unit.PointSelect(point, out select, radius);
+        double dist = unit.PointSelect(point, out ISelectable? select, radius);
         // Only a strictly closer hit replaces the current one, so on a tie the earlier unit wins.
         // A hidden layer reports double.MaxValue.
         if (dist < ret)
@@ -732,8 +727,7 @@ namespace FMLayer
       Layer layer = CloneSettings();
       foreach (Poly poly in PolyUnits())
       {
-        Poly poly2 = poly.Rasterize(plotDev);
-        layer.AddUnit(poly2);
+        layer.AddUnit(poly.Rasterize(plotDev));
       }
       return layer;
     }
@@ -943,10 +937,7 @@ namespace FMLayer
         // The text's own aspect is asked for, and the height is scaled by the smaller axis factor
         // so the text fits without stretching.
         rect = getUnitRect(text.Bounds.Aspect); //force the target aspect ratio
-        var mat = rect.FitMatrix(text.Bounds);
-        var scale = mat.Scaling;
-        var sc = scale.MinXY;
-        text.Height *= sc;
+        text.Height *= rect.FitMatrix(text.Bounds).Scaling.MinXY;
       }
       else if (unitKind == UnitKind.PathText)
       {
@@ -955,10 +946,8 @@ namespace FMLayer
         poly.AddLast(curve);
         var pt= new PathText(poly, "Path Text", DefaultFont, 5);
         rect = getUnitRect(pt.BackingUnit.Bounds.Aspect);
-        var mat = rect.FitMatrix(pt.BackingUnit.Bounds);
-        var scale = mat.Scaling;
-        var sc = scale.MinXY;
-        pt.ScaleAt(sc,pt.BackingUnit.Bounds.Center);
+        var scale = rect.FitMatrix(pt.BackingUnit.Bounds).Scaling.MinXY;
+        pt.ScaleAt(scale,pt.BackingUnit.Bounds.Center);
         pt.Translate(rect.Center - pt.BackingUnit.Bounds.Center);
         pt.Style.FillColor = Color.Gray;
         AddUnit(pt);

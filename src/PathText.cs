@@ -310,8 +310,7 @@ namespace FMLayer
             // fraction of Height.
             lp = lp + offset.Normalize * VerticalShift * scale;
             offset = pr.Seg.TangentAtT(pr.T);
-            Vector2 angle = offset.Normalize;
-            double rad = angle.PolarAngle - bl.PolarAngle;
+            double rad = offset.Normalize.PolarAngle - bl.PolarAngle;
             Matrix2 mat = new Matrix2();
             Vector2 delta = lp - bl.MidPoint;
             // Rotates the baseline to the path tangent about its midpoint, then moves that
@@ -377,8 +376,7 @@ namespace FMLayer
         {
         // Returns a copy of the cached layout set counter-clockwise, or an empty layer when there
         // is no layout.
-        Layer result;
-        result = Path?.Clone() as Layer ?? new Layer();
+        Layer result = Path?.Clone() as Layer ?? new Layer();
         result.SetDirection(DIR.CCW);
         result.Parent = this;
         return result;

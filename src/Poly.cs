@@ -98,8 +98,7 @@ namespace FMLayer
 
 		public Poly ExtractRange(Segment first = null, Segment last = null)
 		{
-			var np = Path.ExtractRange(first, last);
-			return (Poly)CopySettings(new Poly(np));
+			return (Poly)CopySettings(new Poly(Path.ExtractRange(first, last)));
 		}
 
 		public void Prepend(Poly p) => Path.Prepend(p.Path, 1e-3);
@@ -872,8 +871,7 @@ namespace FMLayer
 					var submerge = new List<Shape>();
 					foreach (var p in SubLayer.FirstPolys())
 					{
-						var subc = p.Coverage();
-						subc = Shape.Intersection(subc, border);
+						var subc = Shape.Intersection(p.Coverage(), border);
 						var merge = submerge.Concat(subc).ToList();
 						// Union returning null leaves the pieces unmerged instead of losing them.
 						submerge = Shape.Union(merge) ?? merge;
@@ -893,8 +891,7 @@ namespace FMLayer
 					// is added back, so nested fills appear inside the holes.
 					border2 = Shape.Not(border2, p.Border());
 
-					var subc = p.Coverage();
-					subc = Shape.Intersection(subc, border1);
+					var subc = Shape.Intersection(p.Coverage(), border1);
 
 					var merge = border2.Concat(subc).ToList();
 					border2 = Shape.Union(merge) ?? merge;
@@ -921,8 +918,7 @@ namespace FMLayer
 					var coverage = SubLayer.FirstPolys().Where(p => !p.Hole).SelectMany(p => p.Coverage())
 	                        .ToList();
 
-					var result = Shape.Not(border, coverage);
-					_Fill = result;
+					_Fill = Shape.Not(border, coverage);
 				}
 			}
 
@@ -986,8 +982,7 @@ namespace FMLayer
 				{
 					if (!line.StepDir.IsZero)
 					{
-						var ln = new Line((Vector2)line.LastCursor, (Vector2)line.Cursor, LINETYPE.ISBEHAVIOR);
-						rv.AddLast(ln);
+						rv.AddLast(new Line((Vector2)line.LastCursor, (Vector2)line.Cursor, LINETYPE.ISBEHAVIOR));
 					}
 				}
 			}
@@ -1441,9 +1436,8 @@ namespace FMLayer
 		// Return a shape that encloses this and all the holes
 		public Shape ToShape()
 		{
-			var path = Path;
 			IEnumerable<SegPath> holes = SubLayer?.PolyUnits().Where(p => p.Hole).Select(p => p.Path);
-			return new Shape(path, holes);
+			return new Shape(Path, holes);
 		}
 
 		public Unit BooleanOp(Poly poly, BoolOps op)

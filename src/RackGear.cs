@@ -49,13 +49,12 @@ namespace FMLayer
     public double Height {
 			get => _Height;
 			set {
-				double newValue = value;
 				// Compares against the raw value, so a value that will be clamped to the current
 				// height still passes this check.
-				if (newValue == Height) return;
+				if (value == Height) return;
 				using (SuppressChange) {
 					// Out-of-range heights are clamped to HeightRange rather than rejected.
-					SetProperty(ref _Height, HeightRange.Constrain(newValue));
+					SetProperty(ref _Height, HeightRange.Constrain(value));
 				}
 			}
 		}

@@ -178,8 +178,7 @@ namespace FMLayer
     }
 
     public override Unit Clone() {
-      RegularPolygon clone = new RegularPolygon();
-      return CopySettings(clone);
+      return CopySettings(new RegularPolygon());
     }
 
     public override Unit GetBackingUnit() {

@@ -114,7 +114,7 @@ namespace FMLayer
     protected static bool PhysicalPropertyChange(string nameCluster)
         {
             (string name, string ns) = GetPropNames(nameCluster);
-            return name != nameof(Name) && ns != nameof(Style) ? true : false;
+            return name != nameof(Name) && ns != nameof(Style);
             }
 
     #region Change covering
