@@ -17,7 +17,7 @@ namespace FMLayer
     /// <summary>
     /// A single dot stands in for empty text, matching what TextString stores for null or empty.
     /// </summary>
-    public Text() : this(new Vector2(0, 0), 10, ".", "Arial", GFontStyle.Regular, 0, 1, HorzAlignment.Left, VertAlignment.Baseline) {
+    public Text() : this(Vector2.Zero, 10, ".", "Arial", GFontStyle.Regular, 0, 1, HorzAlignment.Left, VertAlignment.Baseline) {
     }
 
     public Text(Vector2 location, double height, string text, string family, GFontStyle style, double rotation = 0, double xscale = 1, HorzAlignment horzAlign = HorzAlignment.Left, VertAlignment vertAlign = VertAlignment.Baseline) {
