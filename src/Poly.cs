@@ -628,7 +628,7 @@ namespace FMLayer
 			Path = list.Aggregate((curMax, x) => (curMax == null || x.Count > curMax.Count) ? x : curMax);
 
 			// Without a parent layer the other pieces have nowhere to go and are dropped.
-			if (!(Parent is Layer l)) return;
+			if (Parent is not Layer) return;
 
 			list.Remove(Path);
 
