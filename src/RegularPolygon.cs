@@ -169,12 +169,13 @@ namespace FMLayer
 
     public override Unit CopySettings(Unit unit) {
       base.CopySettings(unit);
-      (unit as RegularPolygon).Sides = Sides;
-      (unit as RegularPolygon).Radius = Radius;
-      (unit as RegularPolygon).StarRadius = StarRadius;
-      (unit as RegularPolygon).CornerRadius = CornerRadius;
-      (unit as RegularPolygon).BoreHoleDiameter = BoreHoleDiameter;
-      return unit;
+      var polygon = unit as RegularPolygon;
+      polygon.Sides = Sides;
+      polygon.Radius = Radius;
+      polygon.StarRadius = StarRadius;
+      polygon.CornerRadius = CornerRadius;
+      polygon.BoreHoleDiameter = BoreHoleDiameter;
+      return polygon;
     }
 
     public override Unit Clone() {
